@@ -423,4 +423,89 @@ namespace PyroOverdrive
             if (Net == this) Net = null;
         }
     }
+
+    // AEGIS SHIELD ---------------------------------------------------------
+
+    public class PyroShield : MonoBehaviour
+    {
+        public static void Begin(Vector3 pos, float r, float life, Color c, UnityEngine.Audio.AudioMixerGroup grp)
+        {
+            Vector3 g = PyroUtil.Ground(pos);
+            GameObject go = new GameObject("PyroShield");
+            go.transform.position = g;
+            PyroShield s = go.AddComponent<PyroShield>();
+            s.r = r; s.life = life;
+            s.dome = Fx.Dome(go.transform, null, new Color(c.r, c.g, c.b, 0.3f), 6, 3, out s.m);
+            // Starts nearly invisible, like the stasis dome, until the first Update scales it.
+            s.dome.localScale = Vector3.one * 0.01f;
+            GameObject lo = new GameObject("PyroShieldLight");
+            lo.transform.SetParent(go.transform, false);
+            lo.transform.localPosition = Vector3.up * 2f;
+            s.l = lo.AddComponent<Light>();
+            s.l.type = LightType.Point;
+            s.l.color = c;
+            s.l.range = r * 1.2f;
+            s.l.intensity = 2f;
+            s.hum = Fx.Loop(go.transform, Snd.Get("ae_loop"), 0.7f, 3f, r * 3f, grp);
+            Fx.Flash(pos, c, r, 8f);
+            PyroWave.Spawn(g + Vector3.up * 0.1f, 0.5f, r, 0.8f, c, 0.5f);
+        }
+
+        private float r, life, t, tick;
+        private Material m;
+        private Transform dome;
+        private Light l;
+        private AudioSource hum;
+
+        void Update()
+        {
+            float dt = Time.deltaTime;
+            t += dt;
+            // Grows in over 0.6 s and shrinks over 0.45 s after life, as the stasis dome does.
+            float grow = t < life ? Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 0.6f)) : Mathf.Clamp01(1f - (t - life) / 0.45f);
+            if (dome != null) dome.localScale = Vector3.one * Mathf.Max(0.01f, r * grow);
+            if (l != null) l.intensity = 2f * grow;
+            if (t < life)
+            {
+                tick -= dt;
+                if (tick <= 0f) { tick = 0.2f; Guard(); }
+            }
+            else if (hum != null) { hum.Stop(); hum = null; }
+            if (t >= life + 0.45f) Destroy(gameObject);
+        }
+
+        void Guard()
+        {
+            Vector3 p = transform.position;
+            // Every client shields its own local player; the enemies are pushed out by the master
+            // or in single player.
+            PlayerAvatar pa = SemiFunc.PlayerAvatarLocal();
+            if (pa != null && ((pa.playerTransform != null ? pa.playerTransform.position : pa.transform.position) - p).sqrMagnitude < r * r)
+            {
+                PlayerHealth ph = pa.GetComponentInChildren<PlayerHealth>(true);
+                if (ph == null) ph = pa.GetComponentInParent<PlayerHealth>();
+                if (ph != null) ph.InvincibleSet(0.5f);
+            }
+            if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
+            EnemyDirector ed = EnemyDirector.instance;
+            if (ed == null || ed.enemiesSpawned == null) return;
+            for (int i = 0; i < ed.enemiesSpawned.Count; i++)
+            {
+                EnemyParent ep = ed.enemiesSpawned[i];
+                Transform a = PyroUtil.Anchor(ep);
+                if (a == null || (a.position - p).sqrMagnitude > r * r) continue;
+                Enemy e = ep.GetComponentInChildren<Enemy>(false);
+                if (e == null) continue;
+                Vector3 o = a.position - p;
+                o.y = 0f;
+                // An enemy standing on the centre is pushed out along world forward.
+                Vector3 dir = o.sqrMagnitude > 0.0001f ? o.normalized : Vector3.forward;
+                Vector3 q = PyroUtil.Ground(p + dir * (r + 1f));
+                e.EnemyTeleported(q);
+                if (PyroOrb.Net == null) continue;
+                if (SemiFunc.IsMultiplayer()) PyroOrb.Net.photonView.RPC(nameof(PyroOrb.AeBounceRPC), RpcTarget.All, q);
+                else PyroOrb.Net.AeBounceRPC(q);
+            }
+        }
+    }
 }

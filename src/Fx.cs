@@ -88,7 +88,7 @@ namespace PyroOverdrive
             Tint(m, c);
             return m;
         }
-        public static LineRenderer Line(Transform parent, Color c, float width, int count, bool loop, bool flat)
+        public static LineRenderer Line(Transform parent, Color c, float width, int count, bool loop, bool flat = false)
         {
             GameObject go = new GameObject("PyroLine");
             if (parent != null) go.transform.SetParent(parent, false);
@@ -210,7 +210,7 @@ namespace PyroOverdrive
             src.Play();
             return src;
         }
-        public static AudioSource Sound(Vector3 pos, AudioClip clip, float vol, float min, float max, AudioMixerGroup grp, float pitch, Transform follow)
+        public static AudioSource Sound(Vector3 pos, AudioClip clip, float vol, float min, float max, AudioMixerGroup grp, float pitch = 1f, Transform follow = null)
         {
             if (clip == null) return null;
             GameObject go = new GameObject("PyroSnd");
@@ -228,7 +228,7 @@ namespace PyroOverdrive
             return src;
         }
 
-        public static ParticleSystem Sparks(Transform parent, Vector3 local, float rate, float speedMin, float speedMax, float size, float life, Color a, Color b, float grav, int dir)
+        public static ParticleSystem Sparks(Transform parent, Vector3 local, float rate, float speedMin, float speedMax, float size, float life, Color a, Color b, float grav, int dir = 0)
         {
             GameObject go = new GameObject("PyroPS");
             go.transform.SetParent(parent, false);
@@ -268,7 +268,7 @@ namespace PyroOverdrive
                 new[]{ new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.1f), new GradientAlphaKey(1f, 0.65f), new GradientAlphaKey(0f, 1f) });
             col.color = new ParticleSystem.MinMaxGradient(g);
         }
-        public static void Burst(Vector3 pos, Color c, int count, float speed, float life, float size, float lightRange)
+        public static void Burst(Vector3 pos, Color c, int count, float speed, float life, float size, float lightRange = 0f)
         {
             GameObject go = new GameObject("PyroBurst");
             go.transform.position = pos;
@@ -488,7 +488,7 @@ namespace PyroOverdrive
             Sheet(ps); Grow(ps, 0.6f, 1.9f);
             Go(ps, n);
         }
-        public static void Debris(Vector3 pos, Color c, int n, float speed, float size, float grav, bool collide)
+        public static void Debris(Vector3 pos, Color c, int n, float speed, float size, float grav, bool collide = false)
         {
             ParticleSystem ps = One(pos, Solid(), n, 1.2f, 2.4f, speed*0.3f, speed, size*0.4f, size,
                 Fade(c, c * 0.8f), grav, 0.1f, 0f);
@@ -503,7 +503,7 @@ namespace PyroOverdrive
             Go(ps, n);
         }
 
-        public static void Stars(Vector3 pos, Color a, Color b, int n, float speed, float life, float size, float grav, float trail, int shape)
+        public static void Stars(Vector3 pos, Color a, Color b, int n, float speed, float life, float size, float grav, float trail, int shape = 0)
         {
             var g = Gr(new[]{ Color.white, a, b }, new[]{0f,0.12f,0.75f}, new[]{1f,1f,0f}, new[]{0f,0.7f,1f});
             // Minimum speed is 80% for spheres but 95% for ring and cone shapes, which keeps those
@@ -544,7 +544,7 @@ namespace PyroOverdrive
             return e;
         }
 
-        public static void Explode(Vector3 pos, Def d, float k, int stage, Color? over)
+        public static void Explode(Vector3 pos, Def d, float k, int stage = 0, Color? over = null)
         {
             // Scale is clamped to 1..45 before it drives every count and speed below.
             float s = Mathf.Min(45f, Mathf.Max(1f, d.Size * k));

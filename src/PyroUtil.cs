@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.Rendering;
 using PhotonView = Photon.Pun.PhotonView;
-using PlayerController = global::PlayerController;
 
 namespace PyroOverdrive
 {
