@@ -42,9 +42,8 @@ public class ItemAttributes : MonoBehaviour
 
 public class ItemToggle : MonoBehaviour
 {
+    /// <summary>Flipped by each [E] press of the holder.</summary>
     public bool toggleState;
-    /// <summary>The player's [E] press.</summary>
-    public void ToggleItem(bool toggle, int player = -1) { toggleState = toggle; }
 }
 
 public class ItemGrenade : MonoBehaviour { }
