@@ -146,11 +146,20 @@ namespace PyroOverdrive.Example
 
         public static Item Find(string name) => Items.RegisteredItems.FirstOrDefault(i => i.itemName == name);
 
-        /// <summary>Spawns the item in front of the player, held by the player and pointing where the player looks.</summary>
-        public GameObject Hold(string name)
+        /// <summary>
+        /// Spawns the item in front of the player, held by the player and pointing where the player
+        /// looks. Parts name pieces of the item's model (no art ships) to stand under its visual.
+        /// </summary>
+        public GameObject Hold(string name, params string[] parts)
         {
             var t = Camera.transform;
             var go = Items.SpawnItem(Find(name), t.position + t.forward * 0.8f, t.rotation);
+            foreach (var part in parts)
+            {
+                var g = new GameObject(part);
+                g.transform.SetParent(go.transform.Find("PyroVisual"), false);
+                g.AddComponent<MeshRenderer>();
+            }
             go.SetActive(true);
             var pgo = go.GetComponent<PhysGrabObject>();
             pgo.grabbed = pgo.grabbedLocal = true;
