@@ -15,7 +15,6 @@ namespace Photon.Pun
     {
         public static bool InRoom;
         public static bool IsMasterClient = true;
-        public static bool OfflineMode;
     }
 
     public class PhotonView : MonoBehaviour
@@ -23,7 +22,6 @@ namespace Photon.Pun
         static int lastId;
         [NonSerialized] int viewId;
         public int ViewID { get { if (viewId == 0) viewId = ++lastId; return viewId; } set => viewId = value; }
-        public bool IsMine => true;
 
         public static PhotonView Find(int id)
         {

@@ -47,11 +47,6 @@ namespace UnityEngine
             Array.Copy(d, 0, data, offset, Math.Min(d.Length, data.Length - offset));
             return true;
         }
-        public bool GetData(float[] d, int offset)
-        {
-            Array.Copy(data, offset, d, 0, Math.Min(d.Length, data.Length - offset));
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -64,7 +59,6 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip c, float v = 1f) { }
     }
 
     public class AudioLowPassFilter : Behaviour

@@ -3,16 +3,13 @@
 // Nothing here is Unity's code; it keeps objects, hierarchy and messages the way the plug-in
 // expects them.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
 namespace UnityEngine
 {
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public class DisallowMultipleComponent : Attribute { }
     public enum Space { World, Self }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -21,7 +18,6 @@ namespace UnityEngine
         [NonSerialized] internal bool destroyed;
         [NonSerialized] string objName = "";
         public virtual string name { get => objName; set => objName = value; }
-        public HideFlags hideFlags;
         public int GetInstanceID() => id;
 
         static bool Dead(Object o) => ReferenceEquals(o, null) || o.destroyed;
@@ -71,7 +67,6 @@ namespace UnityEngine
             }
             return res.ToArray();
         }
-        public static T FindObjectOfType<T>() where T : Object { var a = FindObjectsOfType<T>(); return a.Length > 0 ? a[0] : null; }
     }
 
     public class ScriptableObject : Object
@@ -88,9 +83,7 @@ namespace UnityEngine
         public Transform transform { get; }
         public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] types) : this(name, true) { foreach (var t in types) AddComponent(t); }
         internal GameObject(string name, bool register)
         {
             this.name = name;
@@ -145,13 +138,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) where T : class
-        {
-            var l = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) l.AddRange(t.gameObject.GetComponents<T>());
-            return l.ToArray();
-        }
     }
 
     public class Component : Object
@@ -168,7 +154,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) where T : class => go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) where T : class => go.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -182,7 +167,7 @@ namespace UnityEngine
         [NonSerialized] internal bool awoken, started;
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         public Vector3 localPosition;
         public Quaternion localRotation = Quaternion.identity;
@@ -191,12 +176,7 @@ namespace UnityEngine
         [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
 
         public Transform parent { get => par; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
-        public Transform root => par == null ? this : par.root;
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;
@@ -227,25 +207,18 @@ namespace UnityEngine
             set => localRotation = par == null ? value : Quaternion.Inverse(par.rotation) * value;
         }
         public Vector3 lossyScale => par == null ? localScale : Vector3.Scale(par.lossyScale, localScale);
-        public Vector3 eulerAngles { set => rotation = Quaternion.Euler(value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.par) if (t == p) return true; return false; }
         public void Rotate(float x, float y, float z, Space space = Space.Self)
         {
             var q = Quaternion.Euler(x, y, z);
             if (space == Space.Self) localRotation = localRotation * q; else rotation = q * rotation;
         }
-        public void LookAt(Vector3 p) => rotation = Quaternion.LookRotation(p - position);
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public Transform Find(string n)
         {
             Transform cur = this;
@@ -266,15 +239,10 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
         public static float time { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale = 1f;
-        public static float unscaledDeltaTime => deltaTime;
     }
 
     public static class Debug
     {
-        public static void Log(object m) => Console.WriteLine(m);
-        public static void LogWarning(object m) => Console.WriteLine("[Warning] " + m);
-        public static void LogError(object m) => Console.Error.WriteLine("[Error] " + m);
         public static void LogException(Exception e) => Console.Error.WriteLine("[Exception] " + e);
     }
 
@@ -436,9 +404,9 @@ namespace UnityEngine
                 for (int i = 0; i < c.Length; i++) c.SetValue(Remap(c.GetValue(i), map), i);
                 return c;
             }
-            if (v is IList l && v.GetType().IsGenericType)
+            if (v is System.Collections.IList l && v.GetType().IsGenericType)
             {
-                var c = (IList)Activator.CreateInstance(v.GetType());
+                var c = (System.Collections.IList)Activator.CreateInstance(v.GetType());
                 foreach (var x in l) c.Add(Remap(x, map));
                 return c;
             }
@@ -458,7 +426,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string n) => n == "" ? -1 : Array.IndexOf(names, n);
-        public static string LayerToName(int l) => l >= 0 && l < 32 ? names[l] : "";
         public static int GetMask(params string[] ns)
         {
             int m = 0;

@@ -27,7 +27,6 @@ namespace UnityEngine
             public MinMaxCurve(float c) { constantMin = constantMax = c; curveMultiplier = 1f; curve = null; }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curveMultiplier = 1f; curve = null; }
             public MinMaxCurve(float mult, AnimationCurve c) { constantMin = constantMax = 0f; curveMultiplier = mult; curve = c; }
-            public float constant => constantMax;
             public static implicit operator MinMaxCurve(float c) => new MinMaxCurve(c);
         }
 
@@ -82,7 +81,6 @@ namespace UnityEngine
         /// <summary>Particles emitted since the last clear.</summary>
         public int particleCount { get; private set; }
         public void Play() => isPlaying = true;
-        public void Play(bool withChildren) => Play();
         public void Stop() => isPlaying = false;
         public void Stop(bool withChildren, ParticleSystemStopBehavior how)
         {

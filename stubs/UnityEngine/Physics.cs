@@ -8,8 +8,6 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
 
     public class PhysicMaterial : Object { }
 
@@ -27,7 +25,6 @@ namespace UnityEngine
         public bool enabled = true;
         public bool isTrigger;
         public PhysicMaterial sharedMaterial;
-        public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         // The collider's shape as a box in local space; spheres override the tests below.
@@ -93,13 +90,6 @@ namespace UnityEngine
         internal override Bounds LocalBox => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
     }
 
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f, height = 2f;
-        internal override Bounds LocalBox => new Bounds(center, new Vector3(radius * 2f, height, radius * 2f));
-    }
-
     public class SphereCollider : Collider
     {
         public Vector3 center;
@@ -128,15 +118,11 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity, angularVelocity;
-        public float mass = 1f, drag, angularDrag = 0.05f, maxAngularVelocity = 7f;
-        public bool isKinematic, useGravity = true, detectCollisions = true;
+        public float mass = 1f, drag, angularDrag = 0.05f;
         public Vector3 centerOfMass;
-        public RigidbodyInterpolation interpolation;
-        public CollisionDetectionMode collisionDetectionMode;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public void MovePosition(Vector3 p) => position = p;
         public void MoveRotation(Quaternion q) => rotation = q;
         public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force) => velocity += Change(f, mode);
         public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force) => angularVelocity += Change(t, mode);
@@ -156,30 +142,25 @@ namespace UnityEngine
     public class Joint : Component
     {
         public Rigidbody connectedBody;
-        public float breakForce = float.PositiveInfinity;
     }
     public class FixedJoint : Joint { }
 
     public struct ContactPoint
     {
-        public Vector3 point, normal;
+        public Vector3 normal;
     }
 
     public class Collision
     {
         public Vector3 relativeVelocity;
         public Rigidbody rigidbody;
-        public Collider collider;
         public ContactPoint[] contacts = new ContactPoint[0];
         public int contactCount => contacts.Length;
         public ContactPoint GetContact(int i) => contacts[i];
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
     }
 
     public static class Physics
     {
-        public static Vector3 gravity = new Vector3(0, -9.81f, 0);
-
         static IEnumerable<Collider> Live(int mask, QueryTriggerInteraction q)
         {
             foreach (var g in FrameLoop.Objects())
@@ -215,9 +196,6 @@ namespace UnityEngine
                 if (!found || h.distance < hit.distance) { hit = h; found = true; }
             return found;
         }
-
-        public static bool Raycast(Vector3 o, Vector3 dir, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(o, dir, out _, max, mask, q);
 
         public static Collider[] OverlapSphere(Vector3 p, float r, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {

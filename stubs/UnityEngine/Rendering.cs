@@ -34,7 +34,6 @@ namespace UnityEngine
     {
         Color32[] pixels;
         public TextureFormat format;
-        public Texture2D(int w, int h) : this(w, h, TextureFormat.RGBA32, true) { }
         public Texture2D(int w, int h, TextureFormat f, bool mipChain) { format = f; Resize(w, h); }
         internal void Resize(int w, int h) { width = w; height = h; pixels = new Color32[w * h]; }
         static Texture2D white;
@@ -42,7 +41,7 @@ namespace UnityEngine
         {
             get
             {
-                if (white == null) { white = new Texture2D(4, 4); var a = new Color32[16]; for (int i = 0; i < 16; i++) a[i] = new Color32(255, 255, 255, 255); white.SetPixels32(a); }
+                if (white == null) { white = new Texture2D(4, 4, TextureFormat.RGBA32, false); var a = new Color32[16]; for (int i = 0; i < 16; i++) a[i] = new Color32(255, 255, 255, 255); white.SetPixels32(a); }
                 return white;
             }
         }
@@ -62,9 +61,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture;
-        public Rect rect;
-        public static Sprite Create(Texture2D t, Rect r, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = t, rect = r };
+        public static Sprite Create(Texture2D t, Rect r, Vector2 pivot, float pixelsPerUnit) => new Sprite { name = t.name };
     }
 
     public class Shader : Object
@@ -81,7 +78,6 @@ namespace UnityEngine
         public int renderQueue = 2000;
         public Material(Shader s) { shader = s; name = s != null ? s.name : ""; }
         public Material(Material m) { shader = m.shader; name = m.name; renderQueue = m.renderQueue; foreach (var kv in m.props) props[kv.Key] = kv.Value; }
-        public Material() { }
         public bool HasProperty(string n) =>
             props.ContainsKey(n) || n == "_MainTex" || n == "_Color" || (n == "_TintColor" && shader != null && shader.name.Contains("Additive"));
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
@@ -91,9 +87,7 @@ namespace UnityEngine
         public void SetTexture(string n, Texture t) => props[n] = t;
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
         public void SetFloat(string n, float f) => props[n] = f;
-        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public void SetInt(string n, int i) => props[n] = i;
-        public int GetInt(string n) => props.TryGetValue(n, out var v) && v is int i ? i : 0;
     }
 
     public class MaterialPropertyBlock { }
@@ -110,15 +104,12 @@ namespace UnityEngine
         public MeshTopology topology { get; private set; }
         public int subMeshCount => 1;
         public int[] triangles { get => indices; set { indices = value; topology = MeshTopology.Triangles; } }
-        public int vertexCount => vertices.Length;
         public void MarkDynamic() { }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> u) => uv = u.ToArray();
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
         public void SetIndices(int[] idx, MeshTopology top, int submesh) { indices = idx; topology = top; }
-        public int[] GetIndices(int submesh) => indices;
-        public void Clear() { vertices = new Vector3[0]; normals = new Vector3[0]; uv = new Vector2[0]; indices = new int[0]; }
         public void RecalculateBounds()
         {
             if (vertices.Length == 0) { bounds = new Bounds(); return; }
@@ -154,7 +145,6 @@ namespace UnityEngine
             set { sharedMaterial = value; ownCopy = true; }
         }
         [NonSerialized] bool ownCopy;
-        public Bounds bounds => GetComponent<MeshFilter>() is MeshFilter f && f.sharedMesh != null ? new Bounds(transform.TransformPoint(f.sharedMesh.bounds.center), Vector3.Scale(f.sharedMesh.bounds.size, transform.lossyScale)) : new Bounds(transform.position, Vector3.zero);
     }
 
     public class MeshRenderer : Renderer { }
@@ -162,7 +152,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -181,13 +170,12 @@ namespace UnityEngine
     {
         Vector3[] points = new Vector3[0];
         public bool loop, useWorldSpace = true;
-        public float widthMultiplier = 1f, startWidth = 1f, endWidth = 1f;
+        public float widthMultiplier = 1f;
         public Color startColor = Color.white, endColor = Color.white;
         public LineTextureMode textureMode;
         public LineAlignment alignment;
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int i, Vector3 p) { if (i < 0 || i >= points.Length) throw new IndexOutOfRangeException("LineRenderer.SetPosition index out of bounds"); points[i] = p; }
-        public Vector3 GetPosition(int i) => points[i];
     }
 
     public class Light : Behaviour
@@ -199,7 +187,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
         public static Camera main { get { foreach (var c in FindObjectsOfType<Camera>()) if (c.CompareTag("MainCamera")) return c; return null; } }
     }
 
