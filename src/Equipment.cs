@@ -435,7 +435,7 @@ namespace PyroOverdrive
             go.transform.position = g;
             PyroShield s = go.AddComponent<PyroShield>();
             s.r = r; s.life = life;
-            s.dome = Fx.Dome(go.transform, null, new Color(c.r, c.g, c.b, 0.3f), 6, 3, out s.m);
+            s.dome = Fx.Dome(go.transform, null, new Color(c.r, c.g, c.b, 0.3f), 6, 3, out _);
             // Starts nearly invisible, like the stasis dome, until the first Update scales it.
             s.dome.localScale = Vector3.one * 0.01f;
             GameObject lo = new GameObject("PyroShieldLight");
@@ -452,7 +452,6 @@ namespace PyroOverdrive
         }
 
         private float r, life, t, tick;
-        private Material m;
         private Transform dome;
         private Light l;
         private AudioSource hum;
