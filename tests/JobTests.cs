@@ -13,7 +13,7 @@ namespace PyroOverdrive.Tests
         [Fact]
         public void Load_binds_the_settings_builds_the_table_makes_the_sounds_and_starts_bootstrap()
         {
-            var h = Host.Build();
+            Host.Build();
             var plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             Assert.Equal(DefTable.All().Length, Plugin.Defs.Length);
             Assert.Equal(5f, Plugin.FuseMin.Value);
