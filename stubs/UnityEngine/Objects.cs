@@ -83,8 +83,7 @@ namespace UnityEngine
         public Transform transform { get; }
         public GameObject gameObject => this;
 
-        public GameObject(string name) : this(name, true) { }
-        internal GameObject(string name, bool register)
+        public GameObject(string name)
         {
             this.name = name;
             transform = new Transform();
@@ -363,7 +362,7 @@ namespace UnityEngine
 
         static GameObject Copy(GameObject src, Transform parent, Dictionary<Object, Object> map, List<(Component, Component)> pairs)
         {
-            var g = new GameObject(src.name, true) { tag = src.tag, layer = src.layer };
+            var g = new GameObject(src.name) { tag = src.tag, layer = src.layer };
             g.active = src.activeSelf;
             map[src] = g; map[src.transform] = g.transform;
             var t = g.transform;
