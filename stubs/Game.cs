@@ -169,7 +169,6 @@ public class PlayerAvatarVisuals : MonoBehaviour
 public class PlayerAvatar : MonoBehaviour
 {
     public static PlayerAvatar instance;
-    public bool isLocal = true;
     public string steamID = "";
     public PlayerHealth playerHealth;
     public Transform playerTransform;

@@ -255,8 +255,6 @@ namespace UnityEngine
         static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<(Object obj, float at)> doomed = new List<(Object, float)>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
-        /// <summary>Exceptions thrown by behaviours, logged as Unity does and kept here.</summary>
-        public static readonly List<Exception> Errors = new List<Exception>();
 
         internal static void Register(GameObject g) => objects.Add(g);
         public static IEnumerable<GameObject> Objects() { foreach (var g in objects.ToArray()) if (!g.destroyed) yield return g; }
@@ -285,7 +283,7 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (var g in objects.ToArray()) if (!g.destroyed && g.transform.parent == null) Kill(g);
-            objects.Clear(); doomed.Clear(); Errors.Clear();
+            objects.Clear(); doomed.Clear();
             Time.time = 0f; Time.frameCount = 0; Time.deltaTime = 0f;
         }
 
@@ -311,7 +309,7 @@ namespace UnityEngine
             var m = Find(b.GetType(), msg);
             if (m == null) return;
             try { m.Invoke(b, null); }
-            catch (TargetInvocationException e) { Errors.Add(e.InnerException); Debug.LogException(e.InnerException); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
         internal static void AwakeOne(Component c)

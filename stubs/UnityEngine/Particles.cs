@@ -1,5 +1,5 @@
 // Stand-in for Unity's particle system (UnityEngine): the system and its modules keep the
-// settings they are given and count what is emitted; nothing is simulated or drawn. The modules
+// settings they are given; nothing is emitted, simulated or drawn. The modules
 // are classes here so that a module taken into a local keeps writing to its system, as in Unity.
 namespace UnityEngine
 {
@@ -78,16 +78,9 @@ namespace UnityEngine
         public CollisionModule collision { get; } = new CollisionModule();
 
         public bool isPlaying { get; private set; }
-        /// <summary>Particles emitted since the last clear.</summary>
-        public int particleCount { get; private set; }
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
-        public void Stop(bool withChildren, ParticleSystemStopBehavior how)
-        {
-            isPlaying = false;
-            if (how == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
-        }
-        public void Clear() => particleCount = 0;
-        public void Emit(int n) => particleCount = Mathf.Min(main.maxParticles, particleCount + n);
+        public void Stop(bool withChildren, ParticleSystemStopBehavior how) => isPlaying = false;
+        public void Emit(int n) { }
     }
 }

@@ -33,8 +33,7 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         Color32[] pixels;
-        public TextureFormat format;
-        public Texture2D(int w, int h, TextureFormat f, bool mipChain) { format = f; Resize(w, h); }
+        public Texture2D(int w, int h, TextureFormat f, bool mipChain) { Resize(w, h); }
         internal void Resize(int w, int h) { width = w; height = h; pixels = new Color32[w * h]; }
         static Texture2D white;
         public static Texture2D whiteTexture
@@ -192,10 +191,9 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        /// <summary>Counts the draw calls asked for; nothing is drawn.</summary>
-        public static int Draws;
+        /// <summary>Nothing is drawn.</summary>
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submesh,
-            MaterialPropertyBlock props, bool castShadows, bool receiveShadows) => Draws++;
+            MaterialPropertyBlock props, bool castShadows, bool receiveShadows) { }
     }
 
     public class Animator : Behaviour
