@@ -75,13 +75,20 @@ public class PhysGrabObject : MonoBehaviour
         if (roomVolumeCheck == null) roomVolumeCheck = GetComponent<RoomVolumeCheck>();
     }
 
+    // A held object is carried, not left to the engine; the zero-gravity override counts down.
+    void FixedUpdate()
+    {
+        zeroGravityTimer -= Time.fixedDeltaTime;
+        if (rb != null) { rb.useGravity = zeroGravityTimer <= 0f; rb.isKinematic = grabbed; }
+    }
+
     /// <summary>The holder's grab: the object turns with the holder's view, by the given turns.</summary>
     public void TurnXYZ(Quaternion x, Quaternion y, Quaternion z)
     {
         Camera cam = SemiFunc.MainCamera();
         if (grabbed && cam != null) transform.rotation = cam.transform.rotation * x * y * z;
     }
-    public void OverrideZeroGravity(float time) => zeroGravityTimer = time;
+    public void OverrideZeroGravity(float time) { zeroGravityTimer = time; if (rb != null) rb.useGravity = false; }
     public void OverrideGrabDisable(float time) { grabDisableTimer = time; grabbed = grabbedLocal = false; playerGrabbing.Clear(); }
     public void OverrideGrabVerticalPosition(float pos) => grabVerticalPosition = pos;
     public void OverrideTorqueStrength(float strength, float time = 0.1f) => torqueStrength = strength;

@@ -73,7 +73,7 @@ namespace PyroOverdrive.Tests
         }
 
         [Fact]
-        public void Rocket_launches_at_once_along_the_aim_and_bursts()
+        public void Rocket_launches_at_once_along_the_aim_and_bursts_on_the_enemy_ahead()
         {
             var h = Start();
             var rocket = h.Hold("Sky Rocket");
@@ -81,9 +81,10 @@ namespace PyroOverdrive.Tests
             Host.Run(0.1f);
             Assert.Equal(h.Camera.transform.forward * 22f, rocket.GetComponent<Rigidbody>().velocity);
             Assert.False(rocket.GetComponent<PhysGrabObject>().grabbed);
-            Host.Run(1.5f);
+            Host.Run(0.2f);
             Assert.True(rocket == null);
-            Assert.Equal(100 - Play.Def("Sky Rocket").Dmg, h.Health());
+            Assert.Equal(0, h.EnemyHealth().healthCurrent);
+            Assert.Equal(100, h.Health());
         }
 
         [Fact]
@@ -130,29 +131,32 @@ namespace PyroOverdrive.Tests
         }
 
         [Fact]
-        public void Dart_flies_along_the_aim_after_its_fuse_and_bursts()
+        public void Dart_flies_along_the_aim_after_its_fuse_and_bursts_on_the_enemy_ahead()
         {
             var h = Start();
             var dart = h.Hold("Sky Dart");
             var aim = h.Camera.transform.forward;
             Host.Press(dart);
-            Host.Run(1.2f);
+            Host.Run(1.06f);
             Assert.Equal(aim * 26f, dart.GetComponent<Rigidbody>().velocity);
-            Host.Run(1.5f);
+            Host.Run(0.3f);
             Assert.True(dart == null);
-            Assert.Equal(100 - Play.Def("Sky Dart").Dmg, h.Health());
+            Assert.Equal(0, h.EnemyHealth().healthCurrent);
+            Assert.Equal(100, h.Health());
         }
 
         [Fact]
-        public void Cluster_rises_and_splits_into_its_stars()
+        public void Cluster_rises_and_splits_high_above_into_its_stars()
         {
             var h = Start();
             var cluster = h.Hold("Cluster Star");
+            float start = cluster.transform.position.y;
             Host.Press(cluster);
             Host.Run(1.2f);
             Assert.Equal(Vector3.up * 14f, cluster.GetComponent<Rigidbody>().velocity);
             Assert.Equal(0, Play.Count("PyroStar"));
             Assert.Equal(Play.Def("Cluster Star").Shots, Play.Seen("PyroStar", 0.6f));
+            Assert.True(cluster.transform.position.y > start + 9f);
             Host.Run(5f);
             Assert.True(cluster == null);
         }
@@ -349,14 +353,16 @@ namespace PyroOverdrive.Tests
             Assert.Equal(6f, blue.x, 0);
 
             h.Enemy.transform.position = new Vector3(orange.x, 0f, orange.z);
-            h.Valuable.transform.position = orange + Vector3.up * 0.2f;
+            h.Valuable.transform.position = orange + Vector3.up * 0.6f;
             h.Valuable.GetComponent<Rigidbody>().velocity = Vector3.down;
             h.Player.transform.position = new Vector3(orange.x, -0.3f, orange.z + 0.3f);
+            FrameLoop.Step(0.02f);
+            Assert.True(Vector3.Distance(PlayerController.instance.col.bounds.center, blue + Vector3.up * 1.1f) < 0.1f);
+            while (h.Valuable.transform.position.x < blue.x - 1f && Time.time < 10f) FrameLoop.Step(0.02f);
+            Assert.True(Vector3.Distance(h.Valuable.transform.position, blue + Vector3.up * 0.7f) < 0.1f);
+            Assert.Equal(Vector3.up, h.Valuable.GetComponent<Rigidbody>().velocity.normalized);
             Host.Run(0.2f);
             Assert.True(Vector3.Distance(h.Anchor().position, new Vector3(blue.x, 0f, blue.z)) < 0.1f);
-            Assert.True(Vector3.Distance(h.Valuable.transform.position, blue + Vector3.up * 0.7f) < 0.1f);
-            Assert.Equal(Vector3.up, h.Valuable.GetComponent<Rigidbody>().velocity);
-            Assert.True(Vector3.Distance(PlayerController.instance.col.bounds.center, blue + Vector3.up * 1.1f) < 0.1f);
         }
 
         [Fact]

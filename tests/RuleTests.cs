@@ -113,6 +113,32 @@ namespace PyroOverdrive.Tests
         }
     }
 
+    public class FireworkRules
+    {
+        [Fact]
+        public void Lit_dart_thrown_at_a_wall_turns_nose_first_sticks_and_comes_loose_when_grabbed()
+        {
+            var h = Play.Start();
+            var dart = h.Hold("Sky Dart");
+            Host.Press(dart);
+            Host.Run(0.1f);
+            var pgo = dart.GetComponent<PhysGrabObject>();
+            pgo.grabbed = pgo.grabbedLocal = false;
+            dart.transform.position = new Vector3(0f, 1.5f, 10.5f);
+            dart.transform.rotation = Quaternion.identity;
+            dart.GetComponent<Rigidbody>().velocity = Vector3.forward * 8f;
+            Host.Run(0.4f);
+            Assert.True(Vector3.Dot(dart.transform.up, Vector3.forward) > 0.4f);
+            Assert.NotNull(dart.GetComponent<FixedJoint>());
+            var at = dart.transform.position;
+            Host.Run(1f);
+            Assert.Equal(at, dart.transform.position);
+            pgo.grabbed = true;
+            Host.Run(0.1f);
+            Assert.Null(dart.GetComponent<FixedJoint>());
+        }
+    }
+
     public class GadgetRules
     {
         [Fact]

@@ -267,6 +267,7 @@ namespace UnityEngine
             var live = Behaviours();
             foreach (var b in live) if (Runs(b) && !b.started) { b.started = true; Send(b, "Start"); }
             foreach (var b in live) if (Runs(b) && b.started) Send(b, "FixedUpdate");
+            Physics.Step(dt);
             foreach (var b in live) if (Runs(b) && b.started) Send(b, "Update");
             foreach (var b in live) if (Runs(b) && b.started) Send(b, "LateUpdate");
             foreach (var d in doomed.ToArray()) if (d.at <= Time.time) { doomed.Remove(d); if (!d.obj.destroyed) Kill(d.obj); }
@@ -295,20 +296,21 @@ namespace UnityEngine
             return l;
         }
 
-        internal static MethodInfo Find(Type t, string name)
+        internal static MethodInfo Find(Type t, string name, object arg = null)
         {
             if (methods.TryGetValue((t, name), out var m)) return m;
+            var args = arg == null ? Type.EmptyTypes : new[] { arg.GetType() };
             for (var k = t; k != null && k != typeof(MonoBehaviour) && m == null; k = k.BaseType)
-                m = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                m = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args, null);
             methods[(t, name)] = m;
             return m;
         }
 
-        internal static void Send(MonoBehaviour b, string msg)
+        internal static void Send(MonoBehaviour b, string msg, object arg = null)
         {
-            var m = Find(b.GetType(), msg);
+            var m = Find(b.GetType(), msg, arg);
             if (m == null) return;
-            try { m.Invoke(b, null); }
+            try { m.Invoke(b, arg == null ? null : new[] { arg }); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 

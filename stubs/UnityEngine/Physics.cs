@@ -1,6 +1,8 @@
 // Stand-in for Unity's physics (UnityEngine): colliders, rigidbodies and the scene queries
-// (raycasts and sphere overlaps) over the active colliders. There is no collision solver:
-// a Rigidbody keeps what it is given and velocity-change forces change its velocity.
+// (raycasts and sphere overlaps) over the active colliders. Each fixed step a body that is not
+// kinematic and not jointed moves by its velocity (with gravity when it uses it) and stops,
+// touching, at the first collider in its way, sending OnCollisionEnter once when that contact
+// begins. The sweep takes each shape by its world bounds. No bounce, friction or spin.
 using System;
 using System.Collections.Generic;
 
@@ -120,6 +122,8 @@ namespace UnityEngine
         public Vector3 velocity, angularVelocity;
         public float mass = 1f, drag, angularDrag = 0.05f;
         public Vector3 centerOfMass;
+        public bool useGravity = true, isKinematic;
+        internal Collider touching;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
@@ -147,7 +151,7 @@ namespace UnityEngine
 
     public struct ContactPoint
     {
-        public Vector3 normal;
+        public Vector3 point, normal;
     }
 
     public class Collision
@@ -161,6 +165,70 @@ namespace UnityEngine
 
     public static class Physics
     {
+        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+        const float Skin = 0.01f;
+
+        internal static void Step(float dt)
+        {
+            var colliders = new List<Collider>(Live(-1, QueryTriggerInteraction.Ignore));
+            foreach (var g in FrameLoop.Objects())
+            {
+                var rb = g.GetComponent<Rigidbody>();
+                if (rb == null || !g.activeInHierarchy || rb.isKinematic || g.GetComponent<FixedJoint>() != null) continue;
+                if (rb.useGravity) rb.velocity += gravity * dt;
+                Vector3 move = rb.velocity * dt;
+                float len = move.magnitude;
+                if (len < 1e-6f) continue;
+                Vector3 d = move / len;
+                var own = colliders.FindAll(c => c.attachedRigidbody == rb);
+                Collider hitCol = null; float best = len; Vector3 n = Vector3.zero;
+                if (own.Count > 0)
+                {
+                    Vector3 lo = own[0].bounds.min, hi = own[0].bounds.max;
+                    foreach (var c in own) { lo = Vector3.Min(lo, c.bounds.min); hi = Vector3.Max(hi, c.bounds.max); }
+                    var box = new Bounds((lo + hi) * 0.5f, hi - lo);
+                    foreach (var c in colliders)
+                    {
+                        if (c.attachedRigidbody == rb) continue;
+                        var other = c.bounds;
+                        if (Sweep(new Bounds(other.center, other.size + box.size), box.center, d, best, out float t, out Vector3 tn))
+                        { best = t; hitCol = c; n = tn; }
+                    }
+                }
+                rb.position += d * best;
+                if (hitCol == null) { rb.touching = null; continue; }
+                var otherBody = hitCol.attachedRigidbody;
+                var hit = new Collision
+                {
+                    relativeVelocity = rb.velocity - (otherBody != null ? otherBody.velocity : Vector3.zero),
+                    rigidbody = otherBody,
+                    contacts = new[] { new ContactPoint { point = Vector3.Min(Vector3.Max(rb.position, hitCol.bounds.min), hitCol.bounds.max), normal = n } },
+                };
+                rb.velocity = Vector3.zero;
+                if (rb.touching == hitCol) continue;
+                rb.touching = hitCol;
+                foreach (var b in g.GetComponents<MonoBehaviour>()) FrameLoop.Send(b, "OnCollisionEnter", hit);
+            }
+        }
+
+        // A point moving from o along d against a box: the distance at which it enters (a start
+        // up to Skin inside a face counts as touching it) and the face's normal.
+        static bool Sweep(Bounds b, Vector3 o, Vector3 d, float max, out float t, out Vector3 n)
+        {
+            float t0 = float.MinValue, t1 = float.MaxValue; t = 0f; n = Vector3.zero;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(d[i]) < 1e-9f) { if (o[i] <= b.min[i] || o[i] >= b.max[i]) return false; continue; }
+                float a = (b.min[i] - o[i]) / d[i], c = (b.max[i] - o[i]) / d[i];
+                if (a > c) { float x = a; a = c; c = x; }
+                if (a > t0) { t0 = a; n = Vector3.zero; n[i] = d[i] > 0f ? -1f : 1f; }
+                t1 = Math.Min(t1, c);
+            }
+            if (t0 > t1 || t0 < -Skin || t0 > max) return false;
+            t = Math.Max(0f, t0);
+            return true;
+        }
+
         static IEnumerable<Collider> Live(int mask, QueryTriggerInteraction q)
         {
             foreach (var g in FrameLoop.Objects())
