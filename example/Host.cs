@@ -27,6 +27,7 @@ namespace PyroOverdrive.Example
             Items.Clear();
             PhotonNetwork.InRoom = false;
             SemiFunc.inShop = false;
+            SemiFunc.keysDown.Clear(); SemiFunc.keysHeld.Clear(); SemiFunc.movement = Vector2.zero;
             var h = new Host();
             Block("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(60f, 1f, 60f));
             Block("Wall", new Vector3(0f, 3f, 12.25f), new Vector3(30f, 6f, 0.5f));

@@ -1,7 +1,8 @@
 // Stand-in for the game's own classes (global namespace) that the plug-in calls. They hold the
 // fields the plug-in reads and record what it asks: damage lowers health, invincibility, freeze,
 // chase, vision, investigate and camera calls are kept, teleports move, the item-info text is
-// kept. The explosion hurts enemies and the local player within its size. No other game logic.
+// kept, input answers what the host says is pressed. The explosion hurts enemies and the local
+// player within its size. No other game logic.
 using System.Collections.Generic;
 using System.Linq;
 using Photon.Pun;
@@ -342,9 +343,12 @@ public static class SemiFunc
     public static void CameraShakeDistance(Vector3 pos, float strength, float time, float distMin, float distMax) => CameraShake(strength, time);
     public static void CameraShakeImpactDistance(Vector3 pos, float strength, float time, float distMin, float distMax) => CameraShakeImpact(strength, time);
 
-    // No input device here: nothing is pressed and the stick rests.
-    public static bool InputDown(InputKey key) => false;
-    public static bool InputHold(InputKey key) => false;
-    public static float InputMovementX() => 0f;
-    public static float InputMovementY() => 0f;
+    // The input device: the host says which keys went down this frame, which are held and where
+    // the stick points; nothing by default.
+    public static HashSet<InputKey> keysDown = new HashSet<InputKey>(), keysHeld = new HashSet<InputKey>();
+    public static Vector2 movement;
+    public static bool InputDown(InputKey key) => keysDown.Contains(key);
+    public static bool InputHold(InputKey key) => keysHeld.Contains(key);
+    public static float InputMovementX() => movement.x;
+    public static float InputMovementY() => movement.y;
 }

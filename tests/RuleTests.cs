@@ -216,6 +216,44 @@ namespace PyroOverdrive.Tests
         }
 
         [Fact]
+        public void Gravity_ring_walks_along_the_wall_at_move_or_sprint_speed_and_jump_or_crouch_lets_go()
+        {
+            var h = Play.Start();
+            var pc = PlayerController.instance;
+            h.Player.transform.position = new Vector3(0f, 0f, 11.2f);
+            h.Camera.transform.localRotation = Quaternion.identity;
+            pc.CollisionController.Grounded = false;
+            Host.Press(h.Hold("Gravity Ring"));
+            Host.Run(0.1f);
+            Vector3 wall = -Vector3.forward;
+            SemiFunc.movement = new Vector2(0f, 1f);
+            FrameLoop.Step(0.02f);
+            Vector3 push = pc.moveForceDirection * pc.moveForceSpeed;
+            Assert.True(Vector3.Distance(Vector3.up * pc.MoveSpeed - wall * 1.2f, push) < 1e-3f);
+            SemiFunc.keysHeld.Add(InputKey.Sprint);
+            FrameLoop.Step(0.02f);
+            push = pc.moveForceDirection * pc.moveForceSpeed;
+            Assert.True(Vector3.Distance(Vector3.up * pc.SprintSpeed - wall * 1.2f, push) < 1e-3f);
+            Assert.EndsWith("[JUMP] PUSH OFF", Play.Info);
+
+            SemiFunc.keysDown.Add(InputKey.Jump);
+            FrameLoop.Step(0.02f);
+            SemiFunc.keysDown.Clear();
+            Assert.Equal((wall + Vector3.up * 0.5f).normalized, pc.moveForceDirection);
+            Assert.Equal(6f, pc.moveForceSpeed);
+            FrameLoop.Step(0.02f);
+            Assert.DoesNotContain("PUSH OFF", Play.Info);
+
+            Host.Run(0.6f);
+            Assert.EndsWith("[JUMP] PUSH OFF", Play.Info);
+            SemiFunc.keysDown.Add(InputKey.Crouch);
+            FrameLoop.Step(0.02f);
+            SemiFunc.keysDown.Clear();
+            FrameLoop.Step(0.02f);
+            Assert.DoesNotContain("PUSH OFF", Play.Info);
+        }
+
+        [Fact]
         public void Launcher_reloads_when_empty()
         {
             var h = Play.Start();
