@@ -424,7 +424,7 @@ namespace PyroOverdrive
         }
     }
 
-    // AEGIS SHIELD ---------------------------------------------------------
+    // PYRO-SHIELD ---------------------------------------------------------
 
     public class PyroShield : MonoBehaviour
     {
@@ -436,7 +436,7 @@ namespace PyroOverdrive
             PyroShield s = go.AddComponent<PyroShield>();
             s.r = r; s.life = life;
             s.dome = Fx.Dome(go.transform, null, new Color(c.r, c.g, c.b, 0.3f), 6, 3, out _);
-            // Starts nearly invisible, like the stasis dome, until the first Update scales it.
+            // Starts nearly invisible until the first Update scales it.
             s.dome.localScale = Vector3.one * 0.01f;
             GameObject lo = new GameObject("PyroShieldLight");
             lo.transform.SetParent(go.transform, false);
@@ -460,7 +460,7 @@ namespace PyroOverdrive
         {
             float dt = Time.deltaTime;
             t += dt;
-            // Grows in over 0.6 s and shrinks over 0.45 s after life, as the stasis dome does.
+            // Grows in over 0.6 s and shrinks over 0.45 s after life.
             float grow = t < life ? Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 0.6f)) : Mathf.Clamp01(1f - (t - life) / 0.45f);
             if (dome != null) dome.localScale = Vector3.one * Mathf.Max(0.01f, r * grow);
             if (l != null) l.intensity = 2f * grow;
@@ -488,6 +488,8 @@ namespace PyroOverdrive
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
             EnemyDirector ed = EnemyDirector.instance;
             if (ed == null || ed.enemiesSpawned == null) return;
+            int mask = LayerMask.GetMask("Default", "StaticGrabObject");
+            if (mask == 0) mask = ~0;
             for (int i = 0; i < ed.enemiesSpawned.Count; i++)
             {
                 EnemyParent ep = ed.enemiesSpawned[i];
@@ -499,7 +501,10 @@ namespace PyroOverdrive
                 o.y = 0f;
                 // An enemy standing on the centre is pushed out along world forward.
                 Vector3 dir = o.sqrMagnitude > 0.0001f ? o.normalized : Vector3.forward;
-                Vector3 q = PyroUtil.Ground(p + dir * (r + 1f));
+                // A wall or obstacle on the way out stops the push half a metre short of it.
+                float reach = r + 1f;
+                if (PyroUtil.Ray(p + Vector3.up * 0.5f, dir, reach, null, mask, out RaycastHit w)) reach = Mathf.Max(0f, w.distance - 0.5f);
+                Vector3 q = PyroUtil.Ground(p + dir * reach);
                 e.EnemyTeleported(q);
                 if (PyroOrb.Net == null) continue;
                 if (SemiFunc.IsMultiplayer()) PyroOrb.Net.photonView.RPC(nameof(PyroOrb.AeBounceRPC), RpcTarget.All, q);

@@ -254,6 +254,24 @@ namespace PyroOverdrive.Tests
         }
 
         [Fact]
+        public void Shield_pushes_an_enemy_out_only_as_far_as_a_wall_behind_it()
+        {
+            var h = Play.Start();
+            var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Default") };
+            wall.transform.position = new Vector3(0f, 1.5f, 6.5f);
+            wall.AddComponent<BoxCollider>().size = new Vector3(4f, 3f, 0.5f);
+            var orb = h.Hold("Aegis Shield Orb");
+            var centre = PyroUtil.Ground(orb.transform.position);
+            Host.Press(orb);
+            Host.Run(0.5f);
+            h.Player.playerHealth.Hurt(50, false);
+            Assert.Equal(100, h.Health());
+            Assert.True(h.EnemyBrain().teleports > 0);
+            float z = h.Anchor().position.z;
+            Assert.True(z > centre.z && z < 6.25f);
+        }
+
+        [Fact]
         public void Launcher_reloads_when_empty()
         {
             var h = Play.Start();
