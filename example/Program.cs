@@ -26,7 +26,7 @@ namespace PyroOverdrive.Example
             var enemy = h.Enemy.GetComponentInChildren<EnemyHealth>();
             var item = h.Hold(args[0]);
             Console.WriteLine("Holding " + args[0] + "; pressing [E] " + presses + " time(s), then " + seconds + " s.");
-            for (int i = 0; i < presses; i++) { Host.Press(item); Host.Run(1f); }
+            for (int i = 0; i < presses; i++) { if (item != null) Host.Press(item); Host.Run(1f); }
             Host.Run(Math.Max(0f, seconds - presses));
 
             Console.WriteLine("Enemy health:   " + enemy.healthCurrent + " / " + enemy.health);
