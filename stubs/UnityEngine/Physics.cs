@@ -50,24 +50,31 @@ namespace UnityEngine
         internal virtual bool Ray(Vector3 o, Vector3 d, float max, out RaycastHit hit)
         {
             hit = default(RaycastHit);
-            var b = LocalBox; var inv = transform.worldToLocalMatrix;
-            Vector3 lo = inv.MultiplyPoint3x4(o), ld = inv.MultiplyVector(d), mn = b.min, mx = b.max;
-            float t0 = float.MinValue, t1 = float.MaxValue; int axis = -1; float sign = 0;
+            var inv = transform.worldToLocalMatrix;
+            // A ray that starts inside the shape does not hit it, as in Unity.
+            if (!Slab(LocalBox, inv.MultiplyPoint3x4(o), inv.MultiplyVector(d), out float t0, out int axis, out float sign) || t0 < 0f || t0 > max) return false;
+            var row = new Vector3(inv[axis, 0], inv[axis, 1], inv[axis, 2]);
+            hit.distance = t0; hit.point = o + d * t0; hit.normal = (row * sign).normalized; hit.collider = this;
+            return true;
+        }
+
+        // The slab test of a ray from o along d against box b: the distance t0 at which it enters
+        // (below zero when o is inside), and the axis and side (-1 low, 1 high) it enters by.
+        internal static bool Slab(Bounds b, Vector3 o, Vector3 d, out float t0, out int axis, out float sign)
+        {
+            t0 = float.MinValue; axis = -1; sign = 0f;
+            float t1 = float.MaxValue;
             for (int i = 0; i < 3; i++)
             {
-                if (Math.Abs(ld[i]) < 1e-12f) { if (lo[i] < mn[i] || lo[i] > mx[i]) return false; continue; }
-                float a = (mn[i] - lo[i]) / ld[i], c = (mx[i] - lo[i]) / ld[i];
+                if (Math.Abs(d[i]) < 1e-12f) { if (o[i] < b.min[i] || o[i] > b.max[i]) return false; continue; }
+                float a = (b.min[i] - o[i]) / d[i], c = (b.max[i] - o[i]) / d[i];
                 float s = -1f;
                 if (a > c) { float x = a; a = c; c = x; s = 1f; }
                 if (a > t0) { t0 = a; axis = i; sign = s; }
                 if (c < t1) t1 = c;
                 if (t0 > t1) return false;
             }
-            // A ray that starts inside the shape does not hit it, as in Unity.
-            if (axis < 0 || t0 < 0f || t0 > max) return false;
-            var row = new Vector3(inv[axis, 0], inv[axis, 1], inv[axis, 2]);
-            hit.distance = t0; hit.point = o + d * t0; hit.normal = (row * sign).normalized; hit.collider = this;
-            return true;
+            return axis >= 0;
         }
 
         internal virtual bool Touches(Vector3 c, float r)
@@ -170,7 +177,8 @@ namespace UnityEngine
 
         internal static void Step(float dt)
         {
-            var colliders = new List<Collider>(Live(-1, QueryTriggerInteraction.Ignore));
+            var solids = new List<(Collider col, Rigidbody body)>();
+            foreach (var c in Live(-1, QueryTriggerInteraction.Ignore)) solids.Add((c, c.attachedRigidbody));
             foreach (var g in FrameLoop.Objects())
             {
                 var rb = g.GetComponent<Rigidbody>();
@@ -180,33 +188,32 @@ namespace UnityEngine
                 float len = move.magnitude;
                 if (len < 1e-6f) continue;
                 Vector3 d = move / len;
-                var own = colliders.FindAll(c => c.attachedRigidbody == rb);
-                Collider hitCol = null; float best = len; Vector3 n = Vector3.zero;
+                var hitSolid = default((Collider col, Rigidbody body)); float best = len; Vector3 n = Vector3.zero;
+                var own = solids.FindAll(s => s.body == rb).ConvertAll(s => s.col.bounds);
                 if (own.Count > 0)
                 {
-                    Vector3 lo = own[0].bounds.min, hi = own[0].bounds.max;
-                    foreach (var c in own) { lo = Vector3.Min(lo, c.bounds.min); hi = Vector3.Max(hi, c.bounds.max); }
+                    Vector3 lo = own[0].min, hi = own[0].max;
+                    foreach (var b in own) { lo = Vector3.Min(lo, b.min); hi = Vector3.Max(hi, b.max); }
                     var box = new Bounds((lo + hi) * 0.5f, hi - lo);
-                    foreach (var c in colliders)
+                    foreach (var s in solids)
                     {
-                        if (c.attachedRigidbody == rb) continue;
-                        var other = c.bounds;
+                        if (s.body == rb) continue;
+                        var other = s.col.bounds;
                         if (Sweep(new Bounds(other.center, other.size + box.size), box.center, d, best, out float t, out Vector3 tn))
-                        { best = t; hitCol = c; n = tn; }
+                        { best = t; hitSolid = s; n = tn; }
                     }
                 }
                 rb.position += d * best;
-                if (hitCol == null) { rb.touching = null; continue; }
-                var otherBody = hitCol.attachedRigidbody;
+                if (hitSolid.col == null) { rb.touching = null; continue; }
                 var hit = new Collision
                 {
-                    relativeVelocity = rb.velocity - (otherBody != null ? otherBody.velocity : Vector3.zero),
-                    rigidbody = otherBody,
-                    contacts = new[] { new ContactPoint { point = Vector3.Min(Vector3.Max(rb.position, hitCol.bounds.min), hitCol.bounds.max), normal = n } },
+                    relativeVelocity = rb.velocity - (hitSolid.body != null ? hitSolid.body.velocity : Vector3.zero),
+                    rigidbody = hitSolid.body,
+                    contacts = new[] { new ContactPoint { point = Vector3.Min(Vector3.Max(rb.position, hitSolid.col.bounds.min), hitSolid.col.bounds.max), normal = n } },
                 };
                 rb.velocity = Vector3.zero;
-                if (rb.touching == hitCol) continue;
-                rb.touching = hitCol;
+                if (rb.touching == hitSolid.col) continue;
+                rb.touching = hitSolid.col;
                 foreach (var b in g.GetComponents<MonoBehaviour>()) FrameLoop.Send(b, "OnCollisionEnter", hit);
             }
         }
@@ -215,17 +222,10 @@ namespace UnityEngine
         // up to Skin inside a face counts as touching it) and the face's normal.
         static bool Sweep(Bounds b, Vector3 o, Vector3 d, float max, out float t, out Vector3 n)
         {
-            float t0 = float.MinValue, t1 = float.MaxValue; t = 0f; n = Vector3.zero;
-            for (int i = 0; i < 3; i++)
-            {
-                if (Math.Abs(d[i]) < 1e-9f) { if (o[i] <= b.min[i] || o[i] >= b.max[i]) return false; continue; }
-                float a = (b.min[i] - o[i]) / d[i], c = (b.max[i] - o[i]) / d[i];
-                if (a > c) { float x = a; a = c; c = x; }
-                if (a > t0) { t0 = a; n = Vector3.zero; n[i] = d[i] > 0f ? -1f : 1f; }
-                t1 = Math.Min(t1, c);
-            }
-            if (t0 > t1 || t0 < -Skin || t0 > max) return false;
+            t = 0f; n = Vector3.zero;
+            if (!Collider.Slab(b, o, d, out float t0, out int axis, out float sign) || t0 < -Skin || t0 > max) return false;
             t = Math.Max(0f, t0);
+            n[axis] = sign;
             return true;
         }
 
