@@ -34,6 +34,7 @@ namespace PyroOverdrive
             Texture2D g = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             if (g.LoadImage(raw) && g.width >= 16 * CW && g.height >= 4 * CH)
             { font = g.GetPixels32(); fw = g.width; fh = g.height; }
+            UnityEngine.Object.Destroy(g);
         }
 
         public void Clear(Color32 c)

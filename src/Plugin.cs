@@ -72,7 +72,7 @@ namespace PyroOverdrive
         {
             try
             {
-                var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(file);
+                using var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(file);
                 // Returns null on a missing or unreadable resource; every caller checks for null.
                 if (s == null) { Log.LogWarning("Asset missing: " + file); return null; }
                 using (var m = new MemoryStream())
@@ -403,8 +403,8 @@ namespace PyroOverdrive
                 else if (p[0] == "vt") tT.Add(new Vector2(float.Parse(p[1], ci), float.Parse(p[2], ci)));
                 else if (p[0] == "f" && name != null && p.Length >= 4)
                 {
-                    var idx = new int[3];
-                    for (int i = 0; i < 3; i++)
+                    var idx = new int[p.Length - 1];
+                    for (int i = 0; i < idx.Length; i++)
                     {
                         string key = p[i + 1];
                         int v;
@@ -423,8 +423,9 @@ namespace PyroOverdrive
                         idx[i] = v;
                     }
                     // The X axis was mirrored on read, which flips handedness, so the corners are
-                    // stored as 0, 2, 1 to keep faces pointing outward.
-                    tris.Add(idx[0]); tris.Add(idx[2]); tris.Add(idx[1]);
+                    // stored as 0, 2, 1 to keep faces pointing outward. A polygon is split into a
+                    // fan of such triangles from its first corner.
+                    for (int k = 1; k + 1 < idx.Length; k++) { tris.Add(idx[0]); tris.Add(idx[k + 1]); tris.Add(idx[k]); }
                 }
             }
             return res;

@@ -802,6 +802,7 @@ public class PyroRemote : MonoBehaviourPun
         if (coneGo != null) Destroy(coneGo);
         if (strikeRoot != null) Destroy(strikeRoot);
         if (coneMesh != null) Destroy(coneMesh);
+        if (coneMat != null) Destroy(coneMat);
         if (lcd != null && lcd.Tex != null) Destroy(lcd.Tex);
     }
 }

@@ -247,7 +247,7 @@ namespace PyroOverdrive
                 else
                 {
                     m = baked[i];
-                    try { ((SkinnedMeshRenderer)r).BakeMesh(m, true); } catch (Exception) { continue; }
+                    try { ((SkinnedMeshRenderer)r).BakeMesh(m, false); } catch (Exception) { continue; }
                 }
                 if (m == null) continue;
                 Matrix4x4 mtx = r.transform.localToWorldMatrix;

@@ -216,6 +216,22 @@ namespace PyroOverdrive.Tests
         }
 
         [Fact]
+        public void Cannon_xray_draws_a_scaled_enemy_body_at_its_own_size()
+        {
+            var h = Play.Start();
+            var body = new GameObject("Body");
+            body.transform.SetParent(h.Enemy.transform, false);
+            body.transform.localScale = new Vector3(2f, 2f, 2f);
+            var mesh = new Mesh { vertices = new[] { new Vector3(-0.5f, 0f, 0f), new Vector3(0.5f, 0f, 0f), new Vector3(0f, 1f, 0f) }, triangles = new[] { 0, 1, 2 } };
+            body.AddComponent<SkinnedMeshRenderer>().sharedMesh = mesh;
+            var cannon = h.Hold("Apocalypse Orbital Cannon");
+            Host.Press(cannon);
+            Host.Run(0.5f);
+            var m = Graphics.LastMesh;
+            Assert.Equal(2f, (Graphics.LastMatrix.MultiplyPoint3x4(m.vertices[1]) - Graphics.LastMatrix.MultiplyPoint3x4(m.vertices[0])).magnitude, 3);
+        }
+
+        [Fact]
         public void Gravity_ring_walks_along_the_wall_at_move_or_sprint_speed_and_jump_or_crouch_lets_go()
         {
             var h = Play.Start();

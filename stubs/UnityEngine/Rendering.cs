@@ -1,5 +1,6 @@
 // Stand-in for Unity's rendering types (UnityEngine, UnityEngine.Rendering): meshes, textures,
-// materials, shaders, renderers, lights and cameras as plain data holders. Nothing is drawn.
+// materials, shaders, renderers, lights and cameras as plain data holders. Nothing is drawn;
+// Graphics.DrawMesh keeps its last mesh and matrix.
 using System;
 using System.Collections.Generic;
 
@@ -159,7 +160,9 @@ namespace UnityEngine
         public void BakeMesh(Mesh m, bool useScale)
         {
             if (sharedMesh == null) return;
-            m.vertices = (Vector3[])sharedMesh.vertices.Clone();
+            // The pose is the shared mesh; useScale bakes the renderer's scale into the vertices.
+            Vector3 s = useScale ? transform.lossyScale : Vector3.one;
+            m.vertices = Array.ConvertAll(sharedMesh.vertices, v => Vector3.Scale(v, s));
             m.triangles = (int[])sharedMesh.triangles.Clone();
             m.RecalculateBounds();
         }
@@ -191,9 +194,11 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        /// <summary>Nothing is drawn.</summary>
+        /// <summary>Nothing is drawn; the last call's mesh and matrix are kept.</summary>
+        public static Mesh LastMesh;
+        public static Matrix4x4 LastMatrix;
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submesh,
-            MaterialPropertyBlock props, bool castShadows, bool receiveShadows) { }
+            MaterialPropertyBlock props, bool castShadows, bool receiveShadows) { LastMesh = mesh; LastMatrix = matrix; }
     }
 
     public class Animator : Behaviour
