@@ -33,7 +33,7 @@ namespace PyroOverdrive
             {
                 noVisionField = typeof(EnemyDirector).GetField("debugNoVision", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             }
-            if (!(noVisionField != null))
+            if (noVisionField == null)
             {
                 return null;
             }
@@ -54,14 +54,14 @@ namespace PyroOverdrive
                 Release();
                 // Disabled, not destroyed; if the object is destroyed later, OnDestroy's Release
                 // finds hidden already empty.
-                base.enabled = false;
+                enabled = false;
                 return;
             }
             tick -= Time.deltaTime;
-            if (!(tick > 0f))
+            if (tick <= 0f)
             {
                 tick = 0.25f;
-                Vector3 position = base.transform.position;
+                Vector3 position = transform.position;
                 PlayerAvatar playerAvatarLocal = SemiFunc.PlayerAvatarLocal();
                 // Every client shields only its own local player; the enemy and vision changes
                 // below run only on the master or in singleplayer.
@@ -81,55 +81,55 @@ namespace PyroOverdrive
                 {
                     return;
                 }
-                IList list = NoVision();
-                List<PlayerAvatar> list2 = SemiFunc.PlayerGetAll();
-                for (int i = 0; i < list2.Count; i++)
+                IList noVision = NoVision();
+                List<PlayerAvatar> players = SemiFunc.PlayerGetAll();
+                for (int i = 0; i < players.Count; i++)
                 {
-                    PlayerAvatar playerAvatar = list2[i];
-                    if (!(playerAvatar == null))
+                    PlayerAvatar playerAvatar = players[i];
+                    if (playerAvatar != null)
                     {
-                        string text = SemiFunc.PlayerGetSteamID(playerAvatar);
+                        string steamId = SemiFunc.PlayerGetSteamID(playerAvatar);
                         if (Inside(playerAvatar, position))
                         {
                             playerAvatar.OverrideDisableEnemyInvestigate(0.6f);
                             // hidden records only ids this zone added, so leaving or expiry never
                             // removes an id that was already on the list.
-                            if (list != null && text != null && !list.Contains(text))
+                            if (noVision != null && steamId != null && !noVision.Contains(steamId))
                             {
-                                list.Add(text);
-                                hidden.Add(text);
+                                noVision.Add(steamId);
+                                hidden.Add(steamId);
                             }
                         }
-                        else if (text != null && hidden.Contains(text))
+                        else if (steamId != null && hidden.Contains(steamId))
                         {
-                            hidden.Remove(text);
-                            if (list != null)
+                            hidden.Remove(steamId);
+                            if (noVision != null)
                             {
-                                list.Remove(text);
+                                noVision.Remove(steamId);
                             }
                         }
                     }
                 }
-                if (!(EnemyDirector.instance == null) && EnemyDirector.instance.enemiesSpawned != null)
+                if (EnemyDirector.instance != null && EnemyDirector.instance.enemiesSpawned != null)
                 {
-                    foreach (EnemyParent item in EnemyDirector.instance.enemiesSpawned)
+                    foreach (EnemyParent enemyParent in EnemyDirector.instance.enemiesSpawned)
                     {
-                        if (!(item == null))
+                        if (enemyParent != null)
                         {
-                            Enemy componentInChildren = item.GetComponentInChildren<Enemy>(includeInactive: true);
-                            if (!(componentInChildren == null))
+                            Enemy enemy = enemyParent.GetComponentInChildren<Enemy>(includeInactive: true);
+                            if (enemy != null)
                             {
-                                EnemyRigidbody componentInChildren2 = item.GetComponentInChildren<EnemyRigidbody>(includeInactive: true);
-                                Vector3 vector = ((componentInChildren2 != null) ? componentInChildren2.transform.position : componentInChildren.transform.position);
+                                EnemyRigidbody enemyRigidbody = enemyParent.GetComponentInChildren<EnemyRigidbody>(includeInactive: true);
+                                Vector3 enemyPosition = (enemyRigidbody != null) ? enemyRigidbody.transform.position : enemy.transform.position;
                                 // Enemies within about 9.5 units (90 squared) lose chase and
                                 // vision, a wider ring than the player radius.
-                                if (!((vector - position).sqrMagnitude > 90f))
+                                if ((enemyPosition - position).sqrMagnitude <= 90f)
                                 {
-                                    componentInChildren.DisableChase(0.6f);
-                                    EnemyVision componentInChildren3 = item.GetComponentInChildren<EnemyVision>(includeInactive: true);
-                                    if (componentInChildren3 != null)
+                                    enemy.DisableChase(0.6f);
+                                    EnemyVision enemyVision = enemyParent.GetComponentInChildren<EnemyVision>(includeInactive: true);
+                                    if (enemyVision != null)
                                     {
-                                        componentInChildren3.DisableVision(0.6f);
+                                        enemyVision.DisableVision(0.6f);
                                     }
                                 }
                             }
@@ -141,12 +141,12 @@ namespace PyroOverdrive
 
         private void Release()
         {
-            IList list = NoVision();
-            if (list != null)
+            IList noVision = NoVision();
+            if (noVision != null)
             {
                 for (int i = 0; i < hidden.Count; i++)
                 {
-                    list.Remove(hidden[i]);
+                    noVision.Remove(hidden[i]);
                 }
             }
             hidden.Clear();

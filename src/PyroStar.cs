@@ -31,9 +31,9 @@ namespace PyroOverdrive
         /// </summary>
         public static void Spawn(Vector3 pos, Vector3 dir, Color c, int mode, float life, ParticleScriptExplosion pse, Def d, Transform owner, AudioMixerGroup grp)
         {
-            GameObject gameObject = new GameObject("PyroStar");
-            gameObject.transform.position = pos;
-            PyroStar pyroStar = gameObject.AddComponent<PyroStar>();
+            GameObject go = new GameObject("PyroStar");
+            go.transform.position = pos;
+            PyroStar pyroStar = go.AddComponent<PyroStar>();
             pyroStar.vel = dir * ((mode == 2) ? 17f : ((mode == 1) ? 22f : 11f));
             pyroStar.life = life;
             pyroStar.grav = ((mode == 2) ? 5f : ((mode == 1) ? 3f : 6f));
@@ -43,24 +43,24 @@ namespace PyroOverdrive
             pyroStar.d = d;
             pyroStar.owner = owner;
             pyroStar.grp = grp;
-            float num = ((mode == 2) ? 2f : 1f) * ((d != null && d.Xfx > 0) ? 1.7f : 1f);
-            Fx.Sparks(gameObject.transform, Vector3.zero, 90f * num, 0.1f, 0.6f, 0.18f * num, 0.35f, c, Color.white, 0.2f).Play();
-            Light light = gameObject.AddComponent<Light>();
+            float scale = ((mode == 2) ? 2f : 1f) * ((d != null && d.Xfx > 0) ? 1.7f : 1f);
+            Fx.Sparks(go.transform, Vector3.zero, 90f * scale, 0.1f, 0.6f, 0.18f * scale, 0.35f, c, Color.white, 0.2f).Play();
+            Light light = go.AddComponent<Light>();
             light.type = LightType.Point;
             light.color = c;
-            light.range = 4f * num;
-            light.intensity = 3f * num;
+            light.range = 4f * scale;
+            light.intensity = 3f * scale;
         }
 
         private void Update()
         {
-            float deltaTime = Time.deltaTime;
-            vel += Vector3.down * grav * deltaTime;
-            Vector3 vector = vel * deltaTime;
-            float magnitude = vector.magnitude;
+            float dt = Time.deltaTime;
+            vel += Vector3.down * grav * dt;
+            Vector3 step = vel * dt;
+            float dist = step.magnitude;
             // The ray spans this frame's step plus 0.05 so fast stars cannot skip past geometry;
             // the owner's own colliders are ignored, and zero-length steps skip the cast.
-            if (magnitude > 0.0001f && Physics.Raycast(base.transform.position, vector / magnitude, out var hitInfo, magnitude + 0.05f, -1, QueryTriggerInteraction.Ignore) && (!(owner != null) || !hitInfo.collider.transform.IsChildOf(owner)))
+            if (dist > 0.0001f && Physics.Raycast(transform.position, step / dist, out var hitInfo, dist + 0.05f, -1, QueryTriggerInteraction.Ignore) && (owner == null || !hitInfo.collider.transform.IsChildOf(owner)))
             {
                 // Modes 0 and 3 bounce at most twice, only off downward-facing surfaces, losing
                 // half their speed; the 0.05 lift keeps the next cast from hitting the same
@@ -69,31 +69,31 @@ namespace PyroOverdrive
                 {
                     vel = Vector3.Reflect(vel, hitInfo.normal) * 0.5f;
                     bounces++;
-                    base.transform.position = hitInfo.point + hitInfo.normal * 0.05f;
+                    transform.position = hitInfo.point + hitInfo.normal * 0.05f;
                 }
                 else
                 {
                     // Backed off 0.05 along travel so the burst stays in front of the surface.
-                    Explode(hitInfo.point - vector / magnitude * 0.05f, hitInfo.collider.transform);
+                    Explode(hitInfo.point - step / dist * 0.05f, hitInfo.collider.transform);
                 }
             }
             else
             {
-                base.transform.position += vector;
-                life -= deltaTime;
+                transform.position += step;
+                life -= dt;
                 if (life <= 0f)
                 {
-                    Explode(base.transform.position, null);
+                    Explode(transform.position, null);
                 }
             }
         }
 
         private void Explode(Vector3 pos, Transform hitT)
         {
-            float num = Plugin.DamageMult.Value;
+            float mult = Plugin.DamageMult.Value;
             if (pse != null)
             {
-                Fx.Hide(pse.Spawn(pos, d.Size, (int)((float)d.Dmg * num), (int)((float)d.EnemyDmg * num), d.Force, hitable: false, ignoreCrouch: true, d.Shake, d.Inv));
+                Fx.Hide(pse.Spawn(pos, d.Size, (int)(d.Dmg * mult), (int)(d.EnemyDmg * mult), d.Force, hitable: false, ignoreCrouch: true, d.Shake, d.Inv));
             }
             if (mode == 2)
             {
@@ -118,7 +118,7 @@ namespace PyroOverdrive
             {
                 PyroFire.Spawn(pos, hitT, pse);
             }
-            Object.Destroy(base.gameObject);
+            Destroy(gameObject);
         }
     }
 }
