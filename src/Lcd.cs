@@ -65,8 +65,8 @@ namespace PyroOverdrive
                 // becomes code 33, cell column 1, row 2. Code 0, space, draws nothing.
                 int code = char.ToUpperInvariant(s[i]) - 32;
                 if (code <= 0 || code >= 64) continue;
-                int fx = (code % CW) * CW;
-                int fy = (code / CW) * CH;
+                int fx = (code % 16) * CW;
+                int fy = (code / 16) * CH;
                 for (int r = 0; r < CH; r++)
                 {
                     int row = (fh - 1 - (fy + r)) * fw;
@@ -100,8 +100,8 @@ namespace PyroOverdrive
             {
                 int code = char.ToUpperInvariant(s[i]) - 32;
                 if (code <= 0 || code >= 64) continue;
-                int fx = (code % CW) * CW;
-                int fy = (code / CW) * CH;
+                int fx = (code % 16) * CW;
+                int fy = (code / 16) * CH;
                 for (int r = 0; r < RS; r++)
                 {
                     for (int k = 0; k < CS; k++)
@@ -143,7 +143,7 @@ namespace PyroOverdrive
         {
             // At least 16 segments, else two per unit radius: r 40 gives 80. The last step returns
             // to angle 0 and closes the ring.
-            int n = Mathf.Max(CW, r * 2);
+            int n = Mathf.Max(16, r * 2);
             int px = cx + r, py = cy;
             for (int i = 1; i <= n; i++)
             {

@@ -102,12 +102,12 @@ namespace PyroOverdrive
                 dish.localPosition = pivot - rot * pivot; // orbit about the hidden mount
             }
 
-            // Button press: in over 60ms, back out over PulseAt, reset after 0.4s.
+            // Button press: in over 60ms, back out over 0.3s, reset after 0.4s.
             if (pressT >= 0f)
             {
                 pressT += dt;
                 // t ramps 0 to 1 over 0.06s, then back to 0 by 0.36s. The reset at 0.4s follows.
-                float t = pressT < 0.06f ? pressT / 0.06f : Mathf.Clamp01(1f - (pressT - 0.06f) / PulseAt);
+                float t = pressT < 0.06f ? pressT / 0.06f : Mathf.Clamp01(1f - (pressT - 0.06f) / 0.3f);
                 if (button != null) button.localPosition = new Vector3(0f, 0f, 0.007f * t);
                 if (pressT > 0.4f) { pressT = -1f; if (button != null) button.localPosition = Vector3.zero; }
             }
@@ -178,7 +178,7 @@ namespace PyroOverdrive
 
             Fx.Sound(transform.position, Snd.Get("ac_deploy"), 1f, 2f, 40f, grp, 1f, transform);
             Fx.Sound(transform.position, Snd.Get("ac_scan"), 1f, 3f, 70f, grp, 1f, transform);
-            Fx.Sound2D(Snd.Get("ac_scan"), PulseAt, 1f, grp);
+            Fx.Sound2D(Snd.Get("ac_scan"), 0.3f, 1f, grp);
             xray = PyroXray.Begin(from, ScanTime, range);
             if (SemiFunc.IsMasterClientOrSingleplayer())
                 SemiFunc.EnemyInvestigate(from, 20f, false); // enemies investigate the scan point
@@ -265,7 +265,7 @@ namespace PyroOverdrive
                 // Destroyed just after the 0.4s light fade ends.
                 UnityEngine.Object.Destroy(rig, 0.42f);
                 Fx.Flash(feed, Orange, 6f, 10f);
-                Fx.Streaks(feed, new Color(1f, 0.9f, 0.6f), Orange, 40, 8f, 0.5f, PulseAt);
+                Fx.Streaks(feed, new Color(1f, 0.9f, 0.6f), Orange, 40, 8f, 0.5f, 0.3f);
                 SemiFunc.CameraShakeImpactDistance(feed, 3f, 0.15f, 2f, 12f);
             }
             if (stateT < MarkTime) return;

@@ -136,7 +136,7 @@ public class PyroRemote : MonoBehaviourPun
         ringLight.type = LightType.Point;
         ringLight.color = Cyan;
         ringLight.range = size * 2.2f;
-        ringLight.intensity = ChargeUp;
+        ringLight.intensity = 2.5f;
 
         coneGo = new GameObject("PyroOrbitalCone");
         coneMesh = new Mesh();
@@ -378,7 +378,7 @@ public class PyroRemote : MonoBehaviourPun
             }
             for (var i = 0; i < ticks.Length; i++) Fx.LineCol(ticks[i], col);
             ringLight.color = Cyan;
-            ringLight.intensity = ChargeUp;
+            ringLight.intensity = 2.5f;
         }
         else
         {
@@ -423,7 +423,7 @@ public class PyroRemote : MonoBehaviourPun
         lc.a = 0.7f;
         for (var i = 0; i < scans.Length; i++)
         {
-            float a = (spin * ChargeUp + i * 120f) * Mathf.Deg2Rad;
+            float a = (spin * 2.5f + i * 120f) * Mathf.Deg2Rad;
             scans[i].SetPosition(0, o);
             scans[i].SetPosition(1, c + new Vector3(Mathf.Cos(a) * size, 0f, Mathf.Sin(a) * size));
             Fx.LineCol(scans[i], lc);
@@ -529,7 +529,7 @@ public class PyroRemote : MonoBehaviourPun
         }
         var blGo = new GameObject("PyroBeamLight");
         blGo.transform.SetParent(strikeRoot.transform, false);
-        blGo.transform.localPosition = new Vector3(0, ChargeUp, 0);
+        blGo.transform.localPosition = new Vector3(0, 2.5f, 0);
         beamLight = blGo.AddComponent<Light>();
         beamLight.type = LightType.Point;
         beamLight.color = new Color(1f, 0.3f, 0.2f);
@@ -543,14 +543,14 @@ public class PyroRemote : MonoBehaviourPun
         var shr = column.GetComponent<ParticleSystemRenderer>();
         shr.renderMode = ParticleSystemRenderMode.Stretch;
         shr.velocityScale = 0.05f;
-        shr.lengthScale = ChargeUp;
+        shr.lengthScale = 2.5f;
         column.Play();
 
         var burst = p + Vector3.up;
         Fx.Sound(burst, Snd.Get("ol_blast"), 1f, 14f, 320f, grp, 1f, null);
         Fx.Sound(burst, Snd.Get("ol_beam"), 1f, 10f, 220f, grp, 1f, null);
         Fx.Sound(burst, Snd.Get("sub_2"), 1f, 14f, 320f, grp, 0.8f, null);
-        Fx.Flash(burst, new Color(1f, FadeTime, 0.3f), 40f, 30f);
+        Fx.Flash(burst, new Color(1f, 0.45f, 0.3f), 40f, 30f);
         Fx.Ring(burst, size * 1.3f);
         PyroWave.Spawn(p + Vector3.up * 0.08f, size * 0.2f, size * 2.4f, 0.8f, Core, 1.4f);
         Fx.Fire(burst, size * 0.75f, Neon);
@@ -593,7 +593,7 @@ public class PyroRemote : MonoBehaviourPun
             {
                 shakeT = 0.1f;
                 SemiFunc.CameraShakeImpactDistance(p, 4f, 0.12f, 6f, 55f);
-                SemiFunc.CameraShakeDistance(p, ChargeUp, 0.2f, 6f, 55f);
+                SemiFunc.CameraShakeDistance(p, 2.5f, 0.2f, 6f, 55f);
             }
             ringT -= dt;
             if (ringT <= 0f)
@@ -703,7 +703,7 @@ public class PyroRemote : MonoBehaviourPun
         if (column != null) column.Stop();
         // Destruction is delayed so the particles already stopped above can finish on screen. The
         // fields are nulled right away, so the next strike builds a fresh root.
-        if (strikeRoot != null) Destroy(strikeRoot, ChargeUp);
+        if (strikeRoot != null) Destroy(strikeRoot, 2.5f);
         strikeRoot = null;
         rise = null;
         column = null;

@@ -196,12 +196,12 @@ namespace PyroOverdrive
             Fx.Stars(pos + Vector3.up * 0.3f, new Color(1f, 0.5f, 0.2f), Neon, 40, 15f, 2f, 0.5f, 0.9f, 0.5f, 2);
             PyroShake.Kick(pos, 12f);
             if (pse != null) Fx.Hide(pse.Spawn(pos + Vector3.up * 0.5f, 3.5f, 0, 0, 6f));
-            // Impact counts as tick 1 and damages at once. ringT reuses FadeTime (0.4 s) as the
+            // Impact counts as tick 1 and damages at once. ringT starts at 0.4 s as the
             // first delay, counted only after landing, so ticks 2 and 3 fall near 0.5 s and 0.95 s
             // after impact. Later 0.45 s waves still play but deal no damage, so a strike hurts at
             // most three times.
             ticks = 1;
-            ringT = FadeTime;
+            ringT = 0.4f;
             Damage();
         }
 
@@ -253,9 +253,9 @@ namespace PyroOverdrive
             Vector3 dp = pp - pos;
             float pdy = dp.y;
             dp.y = 0;
-            // 6.25 is 2.5 squared, so the local player is hurt only within 2.5 m horizontally,
+            // The local player is hurt only within CoreR (2.5 m) horizontally,
             // whatever R is. Each client checks just its own avatar.
-            if (dp.sqrMagnitude <= 6.25f && pdy > -3f && pdy < 40f)
+            if (dp.sqrMagnitude <= CoreR * CoreR && pdy > -3f && pdy < 40f)
                 pl.playerHealth.Hurt((int)(dmgP * mult), false, -1);
         }
 
