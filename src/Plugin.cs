@@ -111,7 +111,7 @@ namespace PyroOverdrive
             if (sm == null || sm.itemDictionary == null || sm.itemDictionary.Count == 0) return;
 
             Item source = null;
-            int badType = -1;
+            int bestPrio = -1;
             foreach (var kv in sm.itemDictionary)
             {
                 var it = kv.Value;
@@ -123,7 +123,7 @@ namespace PyroOverdrive
                 // Strict > keeps the first item of the highest priority in dictionary order:
                 // "explosive" is 2, other grenades not named duct, human or stun are 1, and the
                 // rest are 0.
-                if (prio > badType) { badType = prio; source = it; }
+                if (prio > bestPrio) { bestPrio = prio; source = it; }
             }
             if (source == null) return;
 

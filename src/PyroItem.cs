@@ -12,7 +12,7 @@ namespace PyroOverdrive;
 
 // Brain of one pyro: ignition state machine, effects and networking. Every peer runs the visual half; only the master
 // client sends the boom and frees the object.
-public class  PyroItem : MonoBehaviourPun
+public class PyroItem : MonoBehaviourPun
 {
     private Def d;
     public int defIndex = -1;
@@ -438,14 +438,14 @@ public class  PyroItem : MonoBehaviourPun
         // the box goes away at once: on the clients too
         if (vis != null && vis != transform) { vis.gameObject.SetActive(false); }
         if (!SemiFunc.IsMasterClientOrSingleplayer()) { done = true; return; }
-        Item box = Bootstrap.Made != null && d.Var >= 0 && d.Var < Bootstrap.Made.Length ? Bootstrap.Made[d.Var] : null;
-        for (int i = 0; box != null && i < d.Shots; i++)
+        Item content = Bootstrap.Made != null && d.Var >= 0 && d.Var < Bootstrap.Made.Length ? Bootstrap.Made[d.Var] : null;
+        for (int i = 0; content != null && i < d.Shots; i++)
         {
             float a = i * Mathf.PI * 2f / d.Shots;
             Vector3 dir = new Vector3(Mathf.Cos(a), 1.2f, Mathf.Sin(a)).normalized;
             try
             {
-                GameObject w = global::REPOLib.Modules.Items.SpawnItem(box, pos + dir * 0.18f * d.Scale, Quaternion.Euler(Random.Range(0f, 360f), Random.Range(0f, 360f), 0f));
+                GameObject w = global::REPOLib.Modules.Items.SpawnItem(content, pos + dir * 0.18f * d.Scale, Quaternion.Euler(Random.Range(0f, 360f), Random.Range(0f, 360f), 0f));
                 if (w != null && !w.activeSelf) { w.SetActive(true); }
                 Rigidbody wr = w != null ? w.GetComponent<Rigidbody>() : null;
                 if (wr != null) { wr.AddForce(dir * 2.5f, ForceMode.VelocityChange); }

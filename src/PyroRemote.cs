@@ -668,12 +668,12 @@ public class PyroRemote : MonoBehaviourPun
 
     private void Disintegrate(Vector3 pos)
     {
-        var col = pos + Vector3.up * 0.8f;
-        Fx.Sound(col, Snd.Get("ol_disint"), 1f, 4f, 70f, grp, Random.Range(0.9f, 1.1f), null);
-        Fx.Flash(col, new Color(1f, 0.5f, 0.25f), 9f, 12f);
-        Fx.Streaks(col, new Color(1f, 0.75f, 0.35f), Neon, 90, 9f, 1.2f, -0.25f);
-        Fx.Debris(col, new Color(0.08f, 0.07f, 0.07f), 60, 5f, 0.12f, 0.35f, false);
-        Fx.Puffs(col, 1.6f, 8, 0.1f, 2.6f);
+        var up = pos + Vector3.up * 0.8f;
+        Fx.Sound(up, Snd.Get("ol_disint"), 1f, 4f, 70f, grp, Random.Range(0.9f, 1.1f), null);
+        Fx.Flash(up, new Color(1f, 0.5f, 0.25f), 9f, 12f);
+        Fx.Streaks(up, new Color(1f, 0.75f, 0.35f), Neon, 90, 9f, 1.2f, -0.25f);
+        Fx.Debris(up, new Color(0.08f, 0.07f, 0.07f), 60, 5f, 0.12f, 0.35f, false);
+        Fx.Puffs(up, 1.6f, 8, 0.1f, 2.6f);
     }
 
     private void EndStrike()

@@ -161,8 +161,7 @@ namespace PyroOverdrive
         void Land()
         {
             landed = true;
-            // This local shadows the field of the same name; the field stays true.
-            Vector3 hit = pos + Vector3.up;
+            Vector3 burst = pos + Vector3.up;
             glow.transform.SetParent(col.transform, false);
             glow.transform.localPosition = new Vector3(0, 2.5f, 0);
             glow.color = new Color(1f, 0.3f, 0.2f);
@@ -183,14 +182,14 @@ namespace PyroOverdrive
             column.Play();
             if (loud)
             {
-                Fx.Sound(hit, Snd.Get("ol_blast"), 0.9f, 12f, 260f, grp, UnityEngine.Random.Range(0.92f, 1.06f));
-                Fx.Sound(hit, Snd.Get("ol_beam"), 0.7f, 8f, 160f, grp, 1f);
+                Fx.Sound(burst, Snd.Get("ol_blast"), 0.9f, 12f, 260f, grp, UnityEngine.Random.Range(0.92f, 1.06f));
+                Fx.Sound(burst, Snd.Get("ol_beam"), 0.7f, 8f, 160f, grp, 1f);
             }
-            Fx.Flash(hit, new Color(1f, 0.45f, 0.3f), 34f, 26f);
-            Fx.Ring(hit, R * 1.1f);
+            Fx.Flash(burst, new Color(1f, 0.45f, 0.3f), 34f, 26f);
+            Fx.Ring(burst, R * 1.1f);
             PyroWave.Spawn(pos + Vector3.up * 0.08f, R * 0.2f, R * 2.2f, 0.8f, Core, 1.2f);
-            Fx.Fire(hit, R * 0.55f, Neon);
-            Fx.Puffs(hit, R * 0.5f, 10, 0.07f, 3.5f);
+            Fx.Fire(burst, R * 0.55f, Neon);
+            Fx.Puffs(burst, R * 0.5f, 10, 0.07f, 3.5f);
             Fx.Streaks(pos + Vector3.up * 0.3f, Core, Neon, 110, 28f, 1.3f, 1.2f);
             Fx.Debris(pos + Vector3.up * 0.3f, new Color(0.12f, 0.1f, 0.09f), 45, 15f, 0.28f, 1.4f, true);
             Fx.Stars(pos + Vector3.up * 0.3f, new Color(1f, 0.5f, 0.2f), Neon, 40, 15f, 2f, 0.5f, 0.9f, 0.5f, 2);
@@ -212,12 +211,12 @@ namespace PyroOverdrive
             // every client.
             bool auth = SemiFunc.IsMasterClientOrSingleplayer();
             var mult = Plugin.DamageMult.Value;
-            var am = EnemyDirector.instance;
-            if (am != null && am.enemiesSpawned != null)
+            var ed = EnemyDirector.instance;
+            if (ed != null && ed.enemiesSpawned != null)
             {
-                for (int i = 0; i < am.enemiesSpawned.Count; i++)
+                for (int i = 0; i < ed.enemiesSpawned.Count; i++)
                 {
-                    var ep = am.enemiesSpawned[i];
+                    var ep = ed.enemiesSpawned[i];
                     var tra = PyroUtil.Anchor(ep);
                     if (tra == null) continue;
                     Vector3 dl = tra.position - pos;
@@ -262,8 +261,8 @@ namespace PyroOverdrive
         void Finish()
         {
             Color soot = new Color(0.03f, 0.02f, 0.02f, 0.85f);
-            GameObject char_ = Fx.Disc(pos + Vector3.up * 0.04f, R * 1.3f, Fx.SoftMat(false, soot));
-            var f = char_.AddComponent<PyroFade>();
+            GameObject scorch = Fx.Disc(pos + Vector3.up * 0.04f, R * 1.3f, Fx.SoftMat(false, soot));
+            var f = scorch.AddComponent<PyroFade>();
             f.col = soot;
             f.life = 40f;
             f.hold = 20f;
