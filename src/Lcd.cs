@@ -110,8 +110,8 @@ namespace PyroOverdrive
                         // 2r+1 and columns 2k and 2k+1.
                         int p = (fh - 1 - (fy + r * 2)) * fw + fx + k * 2;
                         int p2 = p - fw;
-                        int best = Mathf.Max(Mathf.Max((int)font[p].a, (int)font[p + 1].a),
-                            Mathf.Max((int)font[p2].a, (int)font[p2 + 1].a));
+                        int best = Mathf.Max(Mathf.Max(font[p].a, font[p + 1].a),
+                            Mathf.Max(font[p2].a, font[p2 + 1].a));
                         if (best < 70) continue;
                         Dot(x + i * CS + k, y + r, best > 190 ? c : Color32.Lerp(bg, c, best / 255f));
                     }

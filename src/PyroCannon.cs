@@ -226,17 +226,15 @@ namespace PyroOverdrive
 
             var ed = EnemyDirector.instance;
             int marked = 0;
+            for (int k = 0; k < idx.Length; k++)
             {
-                for (int k = 0; k < idx.Length; k++)
-                {
-                    if (ed == null || ed.enemiesSpawned == null || idx[k] < 0 || idx[k] >= ed.enemiesSpawned.Count) continue;
-                    var parent = ed.enemiesSpawned[idx[k]];
-                    var blip = PyroUtil.Anchor(parent);
-                    if (blip == null) continue;
-                    blips.Add(blip);
-                    // The flag argument is true only for the first five strikes spawned.
-                    PyroStrike.Spawn(parent, blip, d.Size, MarkTime, d.EnemyDmg, d.Dmg, marked++ < 5, grp, pse);
-                }
+                if (ed == null || ed.enemiesSpawned == null || idx[k] < 0 || idx[k] >= ed.enemiesSpawned.Count) continue;
+                var parent = ed.enemiesSpawned[idx[k]];
+                var blip = PyroUtil.Anchor(parent);
+                if (blip == null) continue;
+                blips.Add(blip);
+                // The flag argument is true only for the first five strikes spawned.
+                PyroStrike.Spawn(parent, blip, d.Size, MarkTime, d.EnemyDmg, d.Dmg, marked++ < 5, grp, pse);
             }
 
             Fx.Sound(transform.position, Snd.Get("ol_lock"), 1f, 2f, 50f, grp, 1f, transform);

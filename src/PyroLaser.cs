@@ -64,7 +64,7 @@ namespace PyroOverdrive
             ledM = PyroUtil.Paint(vis, "LED_Status", Color.green);
             lensM = PyroUtil.Paint(vis, "Lens", new Color(0.25f, 0.02f, 0.02f));
             if (toggle != null) lastToggle = toggle.toggleState;
-            mask = (int)SemiFunc.LayerMaskGetShouldHits();
+            mask = SemiFunc.LayerMaskGetShouldHits();
             // An empty layer mask would make the beam ray hit nothing, so it falls back to all
             // layers.
             if (mask == 0) mask = -1;

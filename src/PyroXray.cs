@@ -128,7 +128,6 @@ namespace PyroOverdrive
             int[] idx = new int[n * 2];
             // This must equal GS × Cell / 2 so the grid spans -40 to 40.
             float half = 40f;
-            float step = Cell;
             int vi = 0;
             for (int i = 0; i < lines; i++)
             {
@@ -136,8 +135,8 @@ namespace PyroOverdrive
                 float fixedc = -half + (vert ? i : i - GN) * Cell;
                 for (int j = 0; j < GS; j++)
                 {
-                    float a = -half + j * step;
-                    float b = a + step;
+                    float a = -half + j * Cell;
+                    float b = a + Cell;
                     gv[vi] = vert ? new Vector3(a, 0f, fixedc) : new Vector3(fixedc, 0f, a);
                     gv[vi + 1] = vert ? new Vector3(b, 0f, fixedc) : new Vector3(fixedc, 0f, b);
                     idx[vi] = vi; idx[vi + 1] = vi + 1;
